@@ -1,0 +1,28 @@
+using System.ComponentModel.DataAnnotations;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection.Extensions;
+using Microsoft.Extensions.Options;
+using Ixtalor.Plugins.Configuration;
+using Ixtalor.Plugins.Extensions;
+using Ixtalor.YamlEngine;
+using Ixtalor.YamlEngine.Configuration;
+using YamlDotNet.Serialization.NamingConventions;
+
+namespace Microsoft.Extensions.DependencyInjection
+{
+    public static partial class ServiceCollectionExtensions
+    {
+        /// <summary>
+        /// Добавление YamlEngine
+        /// </summary>
+        /// <param name="services">IServiceCollection</param>
+        /// <param name="configuration">Конфигурация</param>
+        public static IServiceCollection AddYamlEngine(this IServiceCollection services, IConfiguration configuration)
+        {
+            // Passes an empty configure delegate, so only the values bound from the supplied
+            // configuration apply. Resolution goes to the overload taking an extra delegate, which
+            // this file does not declare itself.
+            return AddYamlEngine(services, configuration, _ => { });
+        }
+    }
+}
