@@ -40,7 +40,7 @@ public static class SchedulerExtensions
         return logType switch
         {
             AgentTaskExecutionLogLineTypes.Debug => "DBG",
-            AgentTaskExecutionLogLineTypes.Info => "INF",
+            AgentTaskExecutionLogLineTypes.Information => "INF",
             AgentTaskExecutionLogLineTypes.Warning => "WRN",
             AgentTaskExecutionLogLineTypes.Error => "ERR",
             AgentTaskExecutionLogLineTypes.Fatal => "FTL",

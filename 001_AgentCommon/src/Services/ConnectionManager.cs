@@ -283,7 +283,7 @@ public class ConnectionManager
                     agentInfo,
                     connectionToken);
 
-                if (registrationResult.Result == AgentRegistrationResultTypes.Error)
+                if (registrationResult.Result == AgentRegistrationResultTypes.Failure)
                 {
                     await Connection.StopAsync(cancellationToken);
                     throw new RegistrationFailedException(registrationResult.Message);

@@ -9,7 +9,7 @@ using Ixtalor.Core.Models.Agents.Scheduler.AgentTaskStorage;
 namespace Ixtalor.Core.Models.Agents.Scheduler
 {
     /// <summary>
-    /// Result an agent returns for one task run. Status starts as Ok, so a task only has to set it
+    /// Result an agent returns for one task run. Status starts as Success, so a task only has to set it
     /// on failure.
     /// </summary>
     public class AgentTaskResult
@@ -27,7 +27,7 @@ namespace Ixtalor.Core.Models.Agents.Scheduler
 
         public AgentTaskResult()
         {
-            Status = AgentTaskExecutingStatuses.Ok;
+            Status = AgentTaskExecutingStatuses.Success;
         }
 
         /// <summary>

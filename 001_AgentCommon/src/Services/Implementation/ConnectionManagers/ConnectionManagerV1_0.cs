@@ -131,7 +131,7 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
                     var result = await Connection.InvokeAsync<AgentRegistrationResult>(
                         "Register", info, connectionToken);
 
-                    if (result.Result == AgentRegistrationResultTypes.Fail)
+                    if (result.Result == AgentRegistrationResultTypes.Failure)
                     {
                         // The connection is stopped, so the state returns to Disconnected, and the
                         // throw below counts as a failed attempt.

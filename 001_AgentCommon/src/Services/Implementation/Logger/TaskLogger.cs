@@ -74,11 +74,11 @@ public class TaskLogger : ILogger
         var type = logLevel switch
         {
             LogLevel.Debug => AgentTaskExecutionLogLineTypes.Debug,
-            LogLevel.Information => AgentTaskExecutionLogLineTypes.Info,
+            LogLevel.Information => AgentTaskExecutionLogLineTypes.Information,
             LogLevel.Warning => AgentTaskExecutionLogLineTypes.Warning,
             LogLevel.Error => AgentTaskExecutionLogLineTypes.Error,
             LogLevel.Critical => AgentTaskExecutionLogLineTypes.Error,
-            _ => AgentTaskExecutionLogLineTypes.Info
+            _ => AgentTaskExecutionLogLineTypes.Information
         };
 
         _logBuffer.AddLog(_taskEventId.Value.Value, message, type);

@@ -1,0 +1,14 @@
+namespace Ixtalor.Core.Models.Agents.Scheduler
+{
+    /// <summary>
+    /// Тип строки лога выполнения задачи.
+    /// </summary>
+    public enum AgentTaskExecutionLogLineTypes
+    {
+        Debug,
+        Information,
+        Warning,
+        Error,
+        Fatal
+    }
+}

@@ -1,0 +1,11 @@
+namespace Ixtalor.Core.Models.Agents.Types
+{
+    /// <summary>
+    /// Состояние координатора.
+    /// </summary>
+    public enum CoordinatorState
+    {
+        Active,
+        Paused
+    }
+}
