@@ -108,7 +108,7 @@ public class DefaultYamlEngine : IYamlEngineContext, IYamlEngine {
                     foreach (KeyValuePair<string, object> kv in storeInRoot) {
                         // Jobs run concurrently, so a key stored by more than one job keeps the
                         // value of whichever job finished last.
-                        storedValues.AddOrUpdate(kv.Key, kv.Value, (key, value) => storedValues[key] = value);
+                        storedValues.AddOrUpdate(kv.Key, kv.Value, (key, value) => storedValues[key] = kv.Value);
                     }
                 }, cancellationToken);
             jobTasks.Add(jobTask);
