@@ -1,4 +1,5 @@
 using System.Text;
+using Agent.Common.Abstract;
 using Agent.Common.Buffering;
 using Agent.Common.Configuration;
 using Agent.Common.Metrics;
@@ -16,6 +17,7 @@ using Microsoft.Extensions.Options;
 using Ixtalor.Cl.Models.StreamDataCollector.Grpc;
 using Ixtalor.Plugins.Abstractions.Services;
 using Ixtalor.Plugins.Configuration;
+using Ixtalor.Plugins.Services;
 using Ixtalor.Plugins.Services.Implementation;
 using Ixtalor.YamlEngine.Configuration;
 
@@ -52,6 +54,9 @@ public static class HostBuilderExtensions
            services.AddSingleton<IWorkConfigRepository, WorkConfigRepository>();
            services.AddSingleton<IConnectionManagerRepository, ConnectionManagerRepository>();
            services.AddSingleton<IEventContext, EventContext>();
+           services.AddSingleton<IKeyAccessor, KeyAccessor>();
+           services.AddSingleton<IConnectConfigService, ConnectConfigService>();
+           services.AddSingleton<IAgentSchedulerApiHttpService, AgentSchedulerApiHttpService>();
            services.AddHostedService<BackgroundStartHostedService>();
            
            // Connection managers

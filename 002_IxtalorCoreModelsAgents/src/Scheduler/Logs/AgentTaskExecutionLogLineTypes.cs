@@ -1,4 +1,4 @@
-namespace Ixtalor.Core.Models.Agents.Scheduler
+namespace Ixtalor.Core.Models.Agents.Scheduler.Logs
 {
     /// <summary>
     /// Тип строки лога выполнения задачи.
