@@ -16,6 +16,7 @@ using App.Metrics.Reporting.Http;
 using App.Metrics.Reporting.InfluxDB;
 using Ixtalor.Core.Models.Agents.Scheduler;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTaskEvents;
+using Ixtalor.Core.Models.Agents.Scheduler.Logs;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
