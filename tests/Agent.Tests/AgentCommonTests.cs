@@ -101,7 +101,7 @@ public sealed class AgentCommonTests : IDisposable
     [Fact]
     public async Task Execute_EnforcesTimeoutsCancelSlotsAndScriptType()
     {
-        var executor = Host(("Timeout", "1"), ("Agent:SlotsCount", "2")).GetRequiredService<ITaskExecutor>();
+        var executor = Host(("Timeout", "1"), ("Agent:SlotsCount", "1")).GetRequiredService<ITaskExecutor>();
         var sw = Stopwatch.StartNew();
 
         var bySettings = await executor.Execute(TaskEvent(Jobs("sleep 20")));
@@ -112,14 +112,14 @@ public sealed class AgentCommonTests : IDisposable
 
         var running = TaskEvent(Jobs("sleep 20"), """{"timeout":60}""");
         var runningTask = executor.Execute(running);
-        var csharp = TaskEvent("x");
-        csharp.TaskInfo.ScriptType = AgentTaskScriptTypes.Csharp;
-        await Assert.ThrowsAsync<NotImplementedException>(() => executor.Execute(csharp));
         await Assert.ThrowsAsync<SlotsOverflowException>(() => executor.Execute(TaskEvent(Jobs("echo 1"))));
-
         executor.CancelTask(running.Id);
         Assert.Equal(AgentTaskExecutingStatuses.Error, (await runningTask).Status);
         Assert.True(sw.Elapsed < TimeSpan.FromSeconds(19), sw.Elapsed.ToString());
+
+        var csharp = TaskEvent("x");
+        csharp.TaskInfo.ScriptType = AgentTaskScriptTypes.Csharp;
+        await Assert.ThrowsAsync<NotImplementedException>(() => executor.Execute(csharp));
     }
 
     [Fact]

@@ -1,4 +1,3 @@
-using Ixtalor.Core.Models.Agents.Scheduler;
 using Ixtalor.Core.Models.Agents.Scheduler.Logs;
 
 namespace Agent.Common.Services;
