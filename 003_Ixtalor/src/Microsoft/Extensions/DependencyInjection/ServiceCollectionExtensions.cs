@@ -24,8 +24,7 @@ namespace Microsoft.Extensions.DependencyInjection
         public static IServiceCollection AddYamlEngine(this IServiceCollection services, IConfiguration configuration)
         {
             // Passes an empty configure delegate, so only the values bound from the supplied
-            // configuration apply. Resolution goes to the overload taking an extra delegate, which
-            // this file does not declare itself.
+            // configuration apply. Resolution goes to the overload taking an extra delegate, below.
             return AddYamlEngine(services, configuration, _ => { });
         }
 
