@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
@@ -157,7 +158,7 @@ public sealed class AgentCommonTests : IDisposable
         var local = services.GetRequiredService<IWorkConfigRepository>().GetLocal().ToList();
         Assert.Equal(new[] { "a", "b" }, local.Select(x => x.Name).Order());
         Assert.Contains("a-yaml.txt", local.Single(x => x.Name == "a").Script);
-        await WaitFor(() => File.Exists(Path.Combine(_dir, "a-yaml.txt")) && File.Exists(Path.Combine(_dir, "b.txt")));
+        await StandIn.Until(() => File.Exists(Path.Combine(_dir, "a-yaml.txt")) && File.Exists(Path.Combine(_dir, "b.txt")), 30);
         Assert.False(File.Exists(Path.Combine(_dir, "a-yml.txt")));
     }
 
@@ -207,34 +208,13 @@ public sealed class AgentCommonTests : IDisposable
 
     private async Task<(int, string)> RunAgent(string baseUri)
     {
-        File.WriteAllText(Path.Combine(_dir, AppConstants.AppsettingsFile),
-            $"BaseUri = {baseUri}\nApiKey = key\n[Buffer]\nBufferPath = {Path.Combine(_dir, "buffer")}\n");
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "Agent.sln"))) root = Path.GetDirectoryName(Path.TrimEndingDirectorySeparator(root))!;
-        var config = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Name;
-        var start = new ProcessStartInfo(Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet")
-        {
-            ArgumentList = { Path.Combine(root, "Agent", "bin", config, "net10.0", "Agent.dll") },
-            WorkingDirectory = _dir,
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        using var process = Process.Start(start)!;
-        var stdout = process.StandardOutput.ReadToEndAsync();
-        var stderr = process.StandardError.ReadToEndAsync();
+        var output = new ConcurrentQueue<string>();
+        using var process = StandIn.Program(_dir,
+            $"BaseUri = {baseUri}\nApiKey = key\n[Buffer]\nBufferPath = {Path.Combine(_dir, "buffer")}\n", output);
         using var cts = new CancellationTokenSource(TimeSpan.FromSeconds(60));
         await process.WaitForExitAsync(cts.Token);
-        return (process.ExitCode, await stdout + await stderr);
-    }
-
-    private static async Task WaitFor(Func<bool> condition)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!condition())
-        {
-            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(30), "condition not met");
-            await Task.Delay(100);
-        }
+        process.WaitForExit();
+        return (process.ExitCode, string.Join("\n", output));
     }
 
     [Fact]

@@ -22,7 +22,7 @@ public sealed class YamlEngineTests : IDisposable
         services.AddYamlEngine(new ConfigurationBuilder().Build(), o =>
         {
             o.FileStorage = _dir;
-            o.Plugins = new PluginOptions { Path = PluginsPath() };
+            o.Plugins = new PluginOptions { Path = StandIn.Plugins };
         });
         _provider = services.BuildServiceProvider();
     }
@@ -31,14 +31,6 @@ public sealed class YamlEngineTests : IDisposable
     {
         _provider.Dispose();
         Directory.Delete(_dir, true);
-    }
-
-    private static string PluginsPath()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(dir.FullName, "stubs", "SamplePlugin", "bin", "plugins")))
-            dir = dir.Parent!;
-        return Path.Combine(dir.FullName, "stubs", "SamplePlugin", "bin", "plugins");
     }
 
     private IYamlEngineContext Engine() => _provider.GetRequiredService<YamlEngineContextFactory>().CreateContext();
