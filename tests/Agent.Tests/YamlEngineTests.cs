@@ -187,6 +187,12 @@ public sealed class YamlEngineTests : IDisposable
 
         var error = await Assert.ThrowsAsync<ShellException>(() => Run("jobs:\n  - name: j\n    steps:\n      - name: s\n        run: echo oops >&2\n"));
         Assert.Equal("oops", error.Message);
+
+        var exit = await Assert.ThrowsAsync<InvalidOperationException>(() => Run(
+            "jobs:\n  - name: j\n    steps:\n      - name: s\n        run: exit 3\n      - name: never\n        run: touch \"${{ vars.dir }}/never\"\n",
+            """{"dir":"DIR"}"""));
+        Assert.Equal("Command exited with code 3.", exit.Message);
+        Assert.False(File.Exists(Path.Combine(_dir, "never")));
     }
 
     [Fact]
@@ -232,6 +238,16 @@ public sealed class YamlEngineTests : IDisposable
         Assert.Equal(2, (await Lines("tries", 2)).Length);
 
         using var cts = new CancellationTokenSource();
+        var failing = Continuously("""
+            continuous-jobs:
+              - name: failing
+                init-step:
+                  run: echo line
+
+            """ + steps.Replace("OUT", "shell").Replace("FILE", "failed") + "; echo bad >&2", cts.Token);
+        Assert.Equal(["line", "line"], await Lines("failed", 2));
+        Assert.False(failing.IsCompleted);
+
         var running = Continuously("""
             continuous-jobs:
               - name: endless
@@ -242,5 +258,6 @@ public sealed class YamlEngineTests : IDisposable
         await Lines("started", 1);
         cts.Cancel();
         await Assert.ThrowsAnyAsync<OperationCanceledException>(() => running.WaitAsync(TimeSpan.FromSeconds(30)));
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => failing.WaitAsync(TimeSpan.FromSeconds(30)));
     }
 }

@@ -10,6 +10,7 @@ public interface IShellProvider
 {
     /// <summary>
     /// Runs the script and returns its standard output and standard error once it has ended.
+    /// Throws with the standard error text (or the exit code when there is none) when the exit code is non-zero.
     /// </summary>
     /// <param name="shell">Shell to start, e.g. <c>bash</c>.</param>
     /// <param name="script">Script text.</param>
@@ -20,7 +21,7 @@ public interface IShellProvider
 
     /// <summary>
     /// Runs the script and calls <paramref name="callback"/> with each line of standard output as it comes;
-    /// ends with the process. Throws with the standard error text when the exit code is non-zero.
+    /// ends with the process. Throws as <see cref="Process"/> does when the exit code is non-zero.
     /// </summary>
     /// <param name="shell">Shell to start, e.g. <c>bash</c>.</param>
     /// <param name="script">Script text.</param>

@@ -389,10 +389,10 @@ public class DefaultYamlEngine : IYamlEngineContext, IYamlEngine {
         }
 
         if (initStep.Run != null) {
-            // This is an async lambda wrapped in an Action, so the shell provider cannot await it.
-            // Exceptions thrown here, including the ShellException, are not observed through the
-            // awaited ProcessWithCallback call.
-            var callback = new Action<ShellResult>(async (shellResult) => {
+            // The Action runs this async body and waits for it, so the job's steps finish for a line
+            // before the callback returns, and exceptions thrown here, including the ShellException,
+            // reach the awaited ProcessWithCallback call.
+            var runLine = async (ShellResult shellResult) => {
                 if (!string.IsNullOrEmpty(shellResult.Error)) {
                     throw new ShellException(shellResult.Error);
                 }
@@ -419,7 +419,8 @@ public class DefaultYamlEngine : IYamlEngineContext, IYamlEngine {
 
                 job.Postrender(stepVars);
                 initStep = copy;
-            });
+            };
+            var callback = new Action<ShellResult>(shellResult => runLine(shellResult).GetAwaiter().GetResult());
 
             await _shellProvider.ProcessWithCallback(stepShell, initStep.Run ?? string.Empty, stepEnvVars, callback, cancellationToken);
         }

@@ -29,7 +29,7 @@ public class DefaultShellProvider : IShellProvider
     {
         var output = new List<string>();
         var errors = new List<string>();
-        await Run(shell, script, env, output.Add, errors, cancellationToken);
+        ThrowOnFailure(await Run(shell, script, env, output.Add, errors, cancellationToken), errors);
         return new ShellResult { Output = string.Join('\n', output), Error = string.Join('\n', errors) };
     }
 
@@ -40,7 +40,11 @@ public class DefaultShellProvider : IShellProvider
         var errors = new List<string>();
         var exitCode = await Run(shell, script, env, line => callback(new ShellResult { Output = line }), errors,
             cancellationToken);
+        ThrowOnFailure(exitCode, errors);
+    }
 
+    private static void ThrowOnFailure(int exitCode, List<string> errors)
+    {
         if (exitCode != 0)
         {
             throw new InvalidOperationException(errors.Count > 0
