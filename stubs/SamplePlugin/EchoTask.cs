@@ -10,7 +10,8 @@ namespace SamplePlugin;
 /// <summary>
 /// The <c>echo</c> plug-in: returns its <c>text</c> parameter as output <c>echo</c>; with a callback, calls it once for
 /// each comma-separated item of <c>items</c>. When a <c>stream-key</c> is given, it also writes <c>text</c> as a JSON
-/// record into a memory input of the host's <see cref="DataBuffer"/>.
+/// record into an input of the host's <see cref="DataBuffer"/>, one input per stream key and buffer type; the buffer
+/// type is the <c>buffer-type</c> parameter (<c>memory</c> when absent, or <c>filesystem</c>).
 /// </summary>
 public class EchoTask : IPluginTask
 {
@@ -71,10 +72,11 @@ public class EchoTask : IPluginTask
 
         var dataBuffer = _proxyServiceProvider?.GetService(typeof(DataBuffer)) as DataBuffer
                          ?? throw new InvalidOperationException("The host shares no DataBuffer with plug-ins.");
+        var bufferType = GetText(parameters, "buffer-type") is { Length: > 0 } type ? type : "memory";
         var input = dataBuffer.GetInput(new BufferInputSettings
         {
-            Name = $"echo:{streamKey}",
-            BufferType = "memory",
+            Name = $"echo-{streamKey}-{bufferType}",
+            BufferType = bufferType,
             Format = "json",
             StreamKey = streamKey,
         });

@@ -41,10 +41,11 @@ public static class SchedulerApp
         app.MapHub<SchedulerHub>("api/pl/hubs/scheduler");
         app.MapGrpcService<StreamDataCollector>();
 
-        app.MapPost("stand-in/tasks", async (HttpRequest request, TaskDispatcher dispatcher, string? name) =>
+        app.MapPost("stand-in/tasks", async (HttpRequest request, TaskDispatcher dispatcher, string? name,
+            string? variables, string? parameters, string? storage) =>
         {
             using var reader = new StreamReader(request.Body);
-            return new { id = await dispatcher.DoTask(await reader.ReadToEndAsync(), name) };
+            return new { id = await dispatcher.DoTask(await reader.ReadToEndAsync(), name, variables, parameters, storage) };
         });
         app.MapPost("stand-in/tasks/{id:guid}/cancel", async (Guid id, TaskDispatcher dispatcher) =>
         {

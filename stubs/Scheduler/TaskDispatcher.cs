@@ -3,7 +3,9 @@ using Ixtalor.Core.Models.Agents.Scheduler;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTaskEvents;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTaskHolders;
 using Ixtalor.Core.Models.Agents.Scheduler.AgentTasksInfo;
+using Ixtalor.Core.Models.Agents.Scheduler.AgentTaskStorage;
 using Microsoft.AspNetCore.SignalR;
+using Newtonsoft.Json.Linq;
 
 namespace Scheduler;
 
@@ -32,10 +34,15 @@ public class TaskDispatcher
     /// </summary>
     /// <param name="script">The YAML script.</param>
     /// <param name="name">Task name; made up when empty.</param>
+    /// <param name="variables">A JSON object: one task variable per property.</param>
+    /// <param name="parameters">A JSON object: the holder's parameters, and the owner's, which 1.0 agents read.</param>
+    /// <param name="storage">The stored values' JSON text, put as is in the task's global storage.</param>
     /// <returns>The task event's id.</returns>
-    public async Task<Guid> DoTask(string script, string? name = null)
+    public async Task<Guid> DoTask(string script, string? name = null, string? variables = null,
+        string? parameters = null, string? storage = null)
     {
         var id = Interlocked.Increment(ref _lastTaskId);
+        var taskParameters = string.IsNullOrEmpty(parameters) ? new JObject() : JObject.Parse(parameters);
         var taskEvent = new AgentTaskEvent
         {
             TaskInfo = new AgentTaskInfo
@@ -44,9 +51,13 @@ public class TaskDispatcher
                 Name = string.IsNullOrEmpty(name) ? $"task-{id}" : name,
                 ScriptType = AgentTaskScriptTypes.Yaml,
                 Script = script,
+                Variables = string.IsNullOrEmpty(variables)
+                    ? []
+                    : JObject.Parse(variables).Properties().Select(p => new AgentTaskVariable(p.Name, p.Value)).ToList(),
+                GlobalStorage = new AgentTaskGlobalStorage { Value = storage },
                 Type = AgentTaskTypes.AlwaysRun,
-                OwnerInfo = new AgentTaskOwnerInfo { Id = 1, Type = AgentTaskOwnerTypes.Organization },
-                HolderInfo = new AgentTaskHolderInfo { Id = 1, Type = AgentTaskHolderTypes.Organization },
+                OwnerInfo = new AgentTaskOwnerInfo { Id = 1, Type = AgentTaskOwnerTypes.Organization, Parameters = taskParameters },
+                HolderInfo = new AgentTaskHolderInfo { Id = 1, Type = AgentTaskHolderTypes.Organization, Parameters = taskParameters },
             },
         };
 

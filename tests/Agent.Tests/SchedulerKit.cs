@@ -93,9 +93,10 @@ public class StandIn : IAsyncLifetime, IAsyncDisposable, ILoggerProvider, ILogge
     public static string Script(string run, string more = "") =>
         $"jobs:\n  - name: j\n    steps:\n      - name: s\n        {run}\n{more}";
 
-    public async Task<AgentTaskResultEvent> Run(string script)
+    public async Task<AgentTaskResultEvent> Run(string script, string? variables = null, string? parameters = null,
+        string? storage = null)
     {
-        var id = await Dispatcher.DoTask(script);
+        var id = await Dispatcher.DoTask(script, null, variables, parameters, storage);
         return await Until(() => State.Results.FirstOrDefault(x => x.Id == id));
     }
 

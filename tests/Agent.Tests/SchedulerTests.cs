@@ -62,12 +62,14 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
     [Fact]
     public async Task Job2_DispatchedTaskBringsBackItsResult()
     {
-        var ok = await s.Run(Script("run: echo hi", "        outputs:\n          said: ${{ _outputs.shell }}\n" +
-            "    store:\n      last: ${{ outputs.said }}\n    artifacts:\n      - name: r\n        data: ${{ outputs.said }}\n"));
+        var ok = await s.Run(Script("run: echo hi ${{ vars.who }} ${{ vars.team }}",
+            "        outputs:\n          said: ${{ _outputs.shell }}\n    store:\n      last: ${{ outputs.said }} ${{ storage.last }}\n" +
+            "    artifacts:\n      - name: r\n        data: ${{ outputs.said }}\n"),
+            """{"who":"world"}""", """{"team":"blue"}""", """{"last":"before"}""");
         Assert.Equal(Success, ok.Status);
-        Assert.Contains("hi", ok.Output);
-        Assert.Contains("\"last\":\"hi", ok.GlobalStorage.Value);
-        Assert.Equal(("r", "hi"), (Assert.Single(ok.Artifacts).Name, ok.Artifacts.Single().Data?.Trim()));
+        Assert.Contains("hi world blue", ok.Output);
+        Assert.Contains("\"last\":\"hi world blue before", ok.GlobalStorage.Value);
+        Assert.Equal(("r", "hi world blue"), (Assert.Single(ok.Artifacts).Name, ok.Artifacts.Single().Data?.Trim()));
 
         var failed = await s.Run(Script("run: echo boom >&2; exit 3"));
         Assert.Equal(Error, failed.Status);
@@ -128,23 +130,30 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
         Assert.Equal(Success, result.Status);
         await Until(() => s.State.StreamData.FirstOrDefault(x => x.StreamKey == "s7" && x.Data.Contains("rec7")));
 
-        var fs = new BufferInputSettings { Name = "fs", BufferType = "filesystem", Format = "json", StreamKey = "s7fs" };
-        var path = s.Sub("buffer7");
-        var first = s.Agent("Buffer:BufferPath", path, "Buffer:FlushTime", "01:00:00").Services.GetRequiredService<DataBuffer>();
-        await first.GetInput(fs).Write("{\"n\":7}"u8.ToArray());
-        Assert.NotEmpty(Directory.GetFiles(Path.Combine(path, "fs")));
+        await using var t = await Start();
+        var path = t.Sub("buffer7");
+        var files = Path.Combine(path, "echo-s7fs-filesystem");
+        var fs = Script("plugin: echo\n        with:\n          text: TEXT\n          stream-key: s7fs\n          buffer-type: filesystem");
+        var first = t.Agent("Buffer:BufferPath", path, "Buffer:FlushTime", "01:00:00", "Plugins:Autoload", "true");
+        await first.StartAsync();
+        await Until(() => t.State.Agents.FirstOrDefault());
+        Assert.Equal(Success, (await t.Run(fs.Replace("TEXT", "n7"))).Status);
+        Assert.NotEmpty(Directory.GetFiles(files));
+        await first.StopAsync();
 
-        var second = s.Agent("Buffer:BufferPath", path);
-        var buffer = second.Services.GetRequiredService<DataBuffer>();
-        buffer.GetInput(fs);
-        await buffer.GetInput(new BufferInputSettings { Name = "bad", BufferType = "memory", Format = "json" })
-            .Write("{\"b\":1}"u8.ToArray());
-        await Until(() => s.State.StreamData.FirstOrDefault(x => x.StreamKey == "s7fs" && x.Data.Contains("\"n\":7")));
-        await Until(() => Directory.GetFiles(Path.Combine(path, "fs")).Length == 0);
-        await Until(() => s.Log.Any(x => x.Contains("Stream key is not provided.")));
+        var second = t.Agent("Buffer:BufferPath", path, "Plugins:Autoload", "true");
+        await second.StartAsync();
+        await Until(() => t.State.Agents.Count == 2);
+        Assert.Equal(Success, (await t.Run(fs.Replace("TEXT", "n8"))).Status);
+        await second.Services.GetRequiredService<DataBuffer>()
+            .GetInput(new BufferInputSettings { Name = "bad", BufferType = "memory", Format = "json" }).Write("{\"b\":1}"u8.ToArray());
+        await Until(() => t.State.StreamData.FirstOrDefault(x => x.StreamKey == "s7fs" && x.Data.Contains("n7")));
+        await Until(() => t.State.StreamData.FirstOrDefault(x => x.StreamKey == "s7fs" && x.Data.Contains("n8")));
+        await Until(() => Directory.GetFiles(files).Length == 0);
+        await Until(() => t.Log.Any(x => x.Contains("Stream key is not provided.")));
         var memory = second.Services.GetRequiredService<MemoryBuffer>();
         await Until(() => memory.GetChunks().All(x => x.BufferInputName != "bad"));
-        Assert.DoesNotContain(s.State.StreamData, x => x.Data.Contains("\"b\":1"));
+        Assert.DoesNotContain(t.State.StreamData, x => x.Data.Contains("\"b\":1"));
     }
 
     [Fact]
