@@ -58,7 +58,9 @@ public class AgentCommonBufferTests : IDisposable
         await Write(json, "2}\nnot json\n[1]\n");
         await Write(json, new string('x', 65));
         await Write(json, "\n{\"c\":3}\n");
-        Assert.Equal(new[] { "{\"a\":1}", "{\"b\":2}", "{\"c\":3}" }, Texts(memory.GetCurrentChunk("j")));
+        await Write(json, "{\"d\":");
+        await Write(json, new string('y', 65) + "\n{\"e\":5}\n");
+        Assert.Equal(new[] { "{\"a\":1}", "{\"b\":2}", "{\"c\":3}", "{\"e\":5}" }, Texts(memory.GetCurrentChunk("j")));
 
         var none = Input(host, "n", "memory", "none", "", 10);
         foreach (var data in new[] { "12345", "67890", "too long ..", "abc" })

@@ -93,9 +93,11 @@ internal class AgentBufferInput : BufferInput
         }
 
         // This checks only the new piece. The combined length with _currentRecord is checked
-        // later, and only for incomplete records.
+        // later, and only for incomplete records. A skipped piece drops the pending partial record
+        // with it, so that partial is not joined to the next record.
         if (data.Length > Settings.ChunkSize)
         {
+            _currentRecord = Array.Empty<byte>();
             _logger.LogWarning("Buffer record is larger than chunk size limit. Skipping record.");
             return;
         }
