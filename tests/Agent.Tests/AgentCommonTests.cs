@@ -121,6 +121,10 @@ public sealed class AgentCommonTests : IDisposable
         var csharp = TaskEvent("x");
         csharp.TaskInfo.ScriptType = AgentTaskScriptTypes.Csharp;
         await Assert.ThrowsAsync<NotImplementedException>(() => executor.Execute(csharp));
+        var twice = TaskEvent(Jobs("echo 1"));
+        twice.TaskInfo.Variables = new[] { new AgentTaskVariable("v", "1"), new AgentTaskVariable("v", "2") };
+        await Assert.ThrowsAsync<ArgumentException>(() => executor.ExecuteContinuously(twice));
+        Assert.Equal(AgentTaskExecutingStatuses.Success, (await executor.Execute(TaskEvent(Jobs("echo 1")))).Status);
     }
 
     [Fact]

@@ -120,7 +120,8 @@ namespace Agent.Common.Services.Implementation
                 using var formatLoggerScope = _logger.BeginScope(taskEvent.Id);
 
                 // Only YAML scripts have a runner. Any other script type throws here, and that
-                // exception leaves Execute instead of becoming an error result.
+                // exception leaves Execute instead of becoming an error result; the finally block
+                // still frees the slot.
                 IRunner runner = taskEvent.TaskInfo.ScriptType switch
                 {
                     AgentTaskScriptTypes.Yaml => serviceProvider.GetRequiredService<YamlRunner>(),
@@ -174,13 +175,14 @@ namespace Agent.Common.Services.Implementation
                 _logger.LogDebug("Elapsed time: {ElapsedMilliseconds} ms.", sw.ElapsedMilliseconds);
                 sw.Stop();
 
-                // This removal frees the slot on every path that reaches it. If an exception
-                // escapes before this point, the entry stays in _slots.
-                _slots.TryRemove(taskEvent.Id, out _);
                 return result;
             }
             finally
             {
+                // The slot is freed on every path, exceptions included. Only this call's own entry
+                // is removed, so a rejected duplicate leaves the running task's slot alone.
+                _slots.TryRemove(new KeyValuePair<Guid, CancellationTokenSource>(taskEvent.Id, tokenSource));
+
                 // The token source is disposed even if CancelTask already removed it from _slots.
                 tokenSource.Dispose();
             }
@@ -227,8 +229,6 @@ namespace Agent.Common.Services.Implementation
 
                     _logger.LogError(oce, "Agent task was cancelled. Details: {Message}", oce.Message);
 
-                    // The exception is rethrown, so the slot removal below runs only when
-                    // ProcessContinuously returns normally.
                     throw;
                 }
                 catch (Exception e)
@@ -237,11 +237,11 @@ namespace Agent.Common.Services.Implementation
 
                     throw;
                 }
-
-                _slots.TryRemove(taskEvent.Id, out _);
             }
             finally
             {
+                // As in Execute, the slot is freed however the task ends.
+                _slots.TryRemove(new KeyValuePair<Guid, CancellationTokenSource>(taskEvent.Id, tokenSource));
                 tokenSource.Dispose();
             }
         }
