@@ -44,14 +44,13 @@ public class LogBuffer : ILogBuffer
 
         try
         {
-            var logs = _logs.Select(x => new AgentTaskExecutionLog
+            // Each entry is taken out as it is read, so lines added meanwhile stay for the next fetch.
+            var logs = _logs.Keys.Select(x => new AgentTaskExecutionLog
             {
-                TaskEventId = x.Key,
-                OutputLines = x.Value,
+                TaskEventId = x,
+                OutputLines = _logs.TryRemove(x, out var lines) ? lines : Enumerable.Empty<AgentTaskExecutionLogLine>(),
             })
             .ToList();
-
-            _logs.Clear();
 
             return logs;
         }
