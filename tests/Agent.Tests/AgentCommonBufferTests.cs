@@ -72,6 +72,12 @@ public class AgentCommonBufferTests : IDisposable
         var full = memory.GetChunks().Single(x => x.BufferInputName == "n" && x != memory.GetCurrentChunk("n"));
         Assert.Equal(new[] { "12345", "67890" }, Texts(full));
         Assert.Equal(3, memory.GetChunkCount());
+
+        // No collector answers at this BaseUri, so every chunk stays for the next flush.
+        var dataBuffer = (AgentDataBuffer)host.Services.GetRequiredService<DataBuffer>();
+        await host.Services.GetRequiredService<ChunkManager>().Flush(dataBuffer.GetBufferInputs());
+        Assert.Equal(3, memory.GetChunkCount());
+        Assert.Equal(new[] { "12345", "67890" }, Texts(full));
     }
 
     [Fact]

@@ -124,7 +124,7 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
     }
 
     [Fact]
-    public async Task Job7_StreamDataIsFlushedRefusedChunksDroppedBacklogSentAfterRestart()
+    public async Task Job7_StreamDataIsFlushedRefusedChunksKeptBacklogSentAfterRestart()
     {
         var result = await s.Run(Script("plugin: echo\n        with:\n          text: rec7\n          stream-key: s7"));
         Assert.Equal(Success, result.Status);
@@ -150,9 +150,8 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
         await Until(() => t.State.StreamData.FirstOrDefault(x => x.StreamKey == "s7fs" && x.Data.Contains("n7")));
         await Until(() => t.State.StreamData.FirstOrDefault(x => x.StreamKey == "s7fs" && x.Data.Contains("n8")));
         await Until(() => Directory.GetFiles(files).Length == 0);
-        await Until(() => t.Log.Any(x => x.Contains("Stream key is not provided.")));
-        var memory = second.Services.GetRequiredService<MemoryBuffer>();
-        await Until(() => memory.GetChunks().All(x => x.BufferInputName != "bad"));
+        await Until(() => t.Log.Count(x => x.Contains("Stream key is not provided.")) >= 2);
+        Assert.Contains(second.Services.GetRequiredService<MemoryBuffer>().GetChunks(), x => x.BufferInputName == "bad");
         Assert.DoesNotContain(t.State.StreamData, x => x.Data.Contains("\"b\":1"));
     }
 

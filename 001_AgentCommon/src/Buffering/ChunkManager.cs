@@ -174,6 +174,9 @@ public class ChunkManager
             {
                 await chunk.Semaphore.WaitAsync(cancellationToken);
                 var chunkSize = chunk.Size;
+                // Set once the chunk is written to the call and cleared when the collector answers
+                // Ok; a chunk still unsent at the end is kept for the next flush.
+                var unsent = false;
 
                 try
                 {
@@ -235,9 +238,9 @@ public class ChunkManager
                         Data = Google.Protobuf.UnsafeByteOperations.UnsafeWrap(resultBytes)
                     };
 
+                    unsent = true;
                     await call.RequestStream.WriteAsync(request, cancellationToken);
-                    // If the response stream ends early, the chunk is not counted but the finally
-                    // block still drops it.
+                    // If the response stream ends early, the chunk stays unsent.
                     if (await call.ResponseStream.MoveNext(cancellationToken))
                     {
                         var response = call.ResponseStream.Current;
@@ -247,12 +250,12 @@ public class ChunkManager
                                 "Error while sending data: {Message}",
                                 response.Message);
 
-                            // A rejected chunk is still cleared and removed in finally, so it is
-                            // not retried from memory.
+                            // A rejected chunk is kept and sent again by the next flush.
                             continue;
                         }
 
                         // The file is deleted only after the collector reports Ok.
+                        unsent = false;
                         _fileSystemBuffer.RemoveBacklogChunk(chunk);
                         chunk.RemoveFile();
 
@@ -274,15 +277,17 @@ public class ChunkManager
                 }
                 finally
                 {
-                    // Runs on success, failure and skip alike, so every chunk taken into this pass
-                    // leaves the memory buffer; chunkSize was read before RemoveFile could change
-                    // Size.
-                    chunk.Flush();
+                    // A sent or skipped chunk leaves the memory buffer; chunkSize was read before
+                    // RemoveFile could change Size.
+                    if (!unsent)
+                    {
+                        chunk.Flush();
 
-                    _memoryBuffer.RemoveChunk(chunk);
+                        _memoryBuffer.RemoveChunk(chunk);
 
-                    _fileSystemBuffer.SubstractBacklogTotalSize(
-                        chunkSize);
+                        _fileSystemBuffer.SubstractBacklogTotalSize(
+                            chunkSize);
+                    }
 
                     chunk.Semaphore.Release();
                 }

@@ -203,7 +203,7 @@ public class FileSystemBuffer
             HashSet<string> heldPaths;
             lock (_lock)
             {
-                // A backlogged chunk flushed without an Ok answer is dropped, so its file is read again.
+                // A backlogged chunk that a flush dropped unsent is let go, so its file is read again.
                 _backlogChunks.RemoveWhere(x => x.Flushed);
                 heldPaths = _memoryBuffer.GetChunks()
                     .Concat(bufferInputs.Keys.ToArray().Select(_memoryBuffer.GetCurrentChunk))
