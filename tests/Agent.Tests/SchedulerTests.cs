@@ -82,6 +82,11 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
         var marker = Path.Combine(s.Dir, "running");
         var id = await s.Dispatcher.DoTask(Script($"run: touch '{marker}'; sleep 60"));
         await Until(() => File.Exists(marker));
+        var second = await s.Dispatcher.DoTask(Script($"run: touch '{marker}2'; sleep 60"));
+        await Until(() => File.Exists(marker + "2"));
+        var over = await s.Dispatcher.DoTask(Script("run: echo over"));
+        Assert.Equal("Slots overflowed.", (await Until(() => s.State.Results.FirstOrDefault(x => x.Id == over))).Message);
+        await s.Dispatcher.CancelTask(second);
         await s.Dispatcher.CancelTask(id);
         var result = await Until(() => s.State.Results.FirstOrDefault(x => x.Id == id), 30);
         Assert.Equal(Error, result.Status);
@@ -113,6 +118,11 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
         var result = await Until(() => t.State.Results.FirstOrDefault(x => x.Id == legacy.Id));
         Assert.Equal(Success, result.Status);
         Assert.Contains("legacy-owner", result.Output);
+
+        legacy.Id = Guid.NewGuid();
+        legacy.TaskInfo.Type = AgentTaskTypes.OneTime;
+        await t.App.Services.GetRequiredService<IHubContext<SchedulerHub>>().Clients.All.SendAsync("DoTask", legacy);
+        Assert.Equal(Error, (await Until(() => t.State.Results.FirstOrDefault(x => x.Id == legacy.Id))).Status);
     }
 
     [Fact]

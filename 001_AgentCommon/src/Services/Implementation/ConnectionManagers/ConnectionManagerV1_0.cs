@@ -5,6 +5,7 @@ using System.Threading.Tasks;
 using Agent.Common.Abstract;
 using Agent.Common.Configuration;
 using Agent.Common.Exceptions;
+using Agent.Common.Helpers;
 using Mapster;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.Extensions.Logging;
@@ -198,13 +199,30 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
                 "Task received {TaskEventId} - {TaskEventName}. Owner: {TaskEventOwnerType} {TaskEventOwnerId}.",
                 taskEvent.TaskInfo.Id, taskEvent.TaskInfo.Name, taskEvent.TaskInfo.HolderInfo.Type, taskEvent.TaskInfo.HolderInfo.Id);
 
-            // The task runs in the background, so the hub handler returns at once. Exceptions from
-            // Execute or SendAsync are not observed.
+            // The task runs in the background, so the hub handler returns at once. A task that
+            // could not be executed still gets an error result, and a failed send is logged.
             _ = Task.Run(async () =>
             {
-                var result = await _taskExecutor.Execute(taskEvent);
+                AgentTaskResultEvent result;
+                try
+                {
+                    result = await _taskExecutor.Execute(taskEvent);
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Agent task {TaskEventId} could not be executed. Details: {Message}", taskEvent.Id, e.Message);
+                    result = new(taskEvent, AgentTaskHelper.ErrorResult(e.Message));
+                }
 
-                await Connection.SendAsync("HandleTaskResult", result);
+                try
+                {
+                    await Connection.SendAsync("HandleTaskResult", result);
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Result of agent task {TaskEventId} could not be sent. Details: {Message}", taskEvent.Id, e.Message);
+                    return;
+                }
 
                 _logger.LogInformation(
                     "Agent task {TaskEventId} was completed with result: {ResultStatus}. Details: {ResultMessage}",

@@ -1,6 +1,7 @@
 using Agent.Common;
 using Agent.Common.Abstract;
 using Agent.Common.Configuration;
+using Agent.Common.Helpers;
 using Agent.Common.Services;
 using Mapster;
 using Microsoft.AspNetCore.SignalR.Client;
@@ -49,9 +50,28 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
             // flowing; the result goes back in a separate "HandleTaskResult" call.
             Task.Run(async () =>
             {
-                var result = await _taskExecutor.Execute(taskEvent);
+                AgentTaskResultEvent result;
+                try
+                {
+                    result = await _taskExecutor.Execute(taskEvent);
+                }
+                catch (Exception e)
+                {
+                    // A task that could not start, such as one over the slots, still gets an error result.
+                    _logger.LogError(e, "Agent task {TaskEventId} could not be executed. Details: {Message}", taskInfo.Id, e.Message);
+                    result = new(taskEvent, AgentTaskHelper.ErrorResult(e.Message));
+                }
 
-                await Connection.SendAsync("HandleTaskResult", result);
+                try
+                {
+                    await Connection.SendAsync("HandleTaskResult", result);
+                }
+                catch (Exception e)
+                {
+                    _logger.LogError(e, "Result of agent task {TaskEventId} could not be sent. Details: {Message}", taskInfo.Id, e.Message);
+                    return;
+                }
+
                 _logger.LogInformation("Agent task {TaskEventId} was completed with result: {ResultStatus}. Details: {ResultMessage}", taskInfo.Id, result.Status, result.Message);
             });
 #pragma warning restore CS4014 // Так как этот вызов не ожидается, выполнение существующего метода продолжается до тех пор, пока вызов не будет завершен
