@@ -45,9 +45,14 @@ public class ChunkManager
             var chunk = _memoryBuffer.GetCurrentChunk(settings.Name);
             if (chunk != null)
             {
-                // Reusing the current chunk takes its size out of the backlog total, because
-                // Handle adds the size back after the next dump.
-                _fileSystemBuffer.SubstractBacklogTotalSize(chunk.Size);
+                // Reusing a filesystem input's current chunk takes its size out of the backlog
+                // total, because Handle adds the size back after the next dump; memory inputs
+                // never add theirs.
+                if (BufferConstants.BufferTypes.FileSystem == settings.BufferType)
+                {
+                    _fileSystemBuffer.SubstractBacklogTotalSize(chunk.Size);
+                }
+
                 return chunk;
             }
 

@@ -269,9 +269,8 @@ public class ConnectionManager
 
             try
             {
-                var cts = CancellationTokenSource.CreateLinkedTokenSource(
-                    cancellationToken,
-                    new CancellationTokenSource(TimeSpan.FromSeconds(Settings.Connection.Timeout)).Token);
+                using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                cts.CancelAfter(TimeSpan.FromSeconds(Settings.Connection.Timeout));
 
                 var connectionToken = cts.Token;
 

@@ -107,9 +107,11 @@ public class WorkConfigRepository : IWorkConfigRepository
             {
                 TaskInfo = workConfig.Adapt<AgentTaskInfo>(),
             };
-            // The task is not awaited. Exceptions from ExecuteContinuously, including a full-slots
-            // error, are not observed here.
-            Task.Run(() => _taskExecutor.ExecuteContinuously(taskEvent));
+            // The task is not awaited. An exception from ExecuteContinuously, such as a full-slots
+            // error, is logged.
+            Task.Run(() => _taskExecutor.ExecuteContinuously(taskEvent))
+                .ContinueWith(x => _logger.LogError(x.Exception, "Work configuration {Name} could not be executed.", workConfig.Name),
+                    TaskContinuationOptions.OnlyOnFaulted);
         }
     }
 

@@ -119,9 +119,8 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
                 {
                     // The attempt is cancelled either by the caller's token or by
                     // Settings.Connection.Timeout seconds, whichever comes first.
-                    var cts = CancellationTokenSource.CreateLinkedTokenSource(
-                        cancellationToken,
-                        new CancellationTokenSource(TimeSpan.FromSeconds(Settings.Connection.Timeout)).Token);
+                    using var cts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+                    cts.CancelAfter(TimeSpan.FromSeconds(Settings.Connection.Timeout));
 
                     var connectionToken = cts.Token;
 
