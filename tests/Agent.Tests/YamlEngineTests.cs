@@ -212,6 +212,7 @@ public sealed class YamlEngineTests : IDisposable
 
             """ + steps.Replace("OUT", "shell").Replace("FILE", "lines"));
         Assert.Equal(["a", "b", "c"], (await Lines("lines", 3)).Order());
+        await Continuously("continuous-jobs:\n  - name: no-init\n" + steps).WaitAsync(TimeSpan.FromSeconds(30));
 
         await Continuously("""
             continuous-jobs:

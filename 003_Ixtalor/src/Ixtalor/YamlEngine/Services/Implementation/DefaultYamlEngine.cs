@@ -238,8 +238,10 @@ public class DefaultYamlEngine : IYamlEngineContext, IYamlEngine {
                     if (x.Exception != null) {
                         Exception ex = x.Exception.GetBaseException();
                         _logger.LogError(ex, "Job {JobName} failed.", job.Name);
-                        // The continuations can run in parallel, and List is not thread-safe.
-                        exceptions.Add(ex);
+                        // The continuations can run in parallel, so the list is locked.
+                        lock (exceptions) {
+                            exceptions.Add(ex);
+                        }
                     }
                 }, cancellationToken);
             jobTasks.Add(jobTask);
@@ -318,7 +320,11 @@ public class DefaultYamlEngine : IYamlEngineContext, IYamlEngine {
     }
 
     private async Task RunInitStep(YamlContinuousJob job, string shell, YamlVariables vars, CancellationToken cancellationToken) {
-        YamlStep initStep = job.InitStep;
+        // Validation lets a continuous job leave out its init step; such a job has nothing to run.
+        if (job.InitStep is not YamlStep initStep) {
+            return;
+        }
+
         initStep.Prerender(vars.Inputs);
 
         string stepShell = initStep.Settings.Shell ?? shell;
@@ -576,9 +582,9 @@ public class DefaultYamlEngine : IYamlEngineContext, IYamlEngine {
             filesPath.AddRange(List);
         }
 
-        // The name is timestamped to the millisecond. Two zips created in the same millisecond
-        // would collide, and ZipFile.Open in Create mode throws if the file already exists.
-        string zipFilePath = Path.Combine(_fileStoragePath, $"task_artifact_{DateTimeOffset.Now:yyyyMMddHHmmssfff}.zip");
+        // The name is timestamped to the millisecond and ends with a unique id, so two zips created
+        // in the same millisecond don't collide; ZipFile.Open in Create mode throws if the file exists.
+        string zipFilePath = Path.Combine(_fileStoragePath, $"task_artifact_{DateTimeOffset.Now:yyyyMMddHHmmssfff}_{Guid.NewGuid():N}.zip");
         using ZipArchive archive = ZipFile.Open(zipFilePath, ZipArchiveMode.Create);
 
         foreach (string filePath in filesPath) {
