@@ -8,7 +8,7 @@ public class Agent
     /// <summary>
     ///     Count of agent slots.
     /// </summary>
-    public int SlotsCount { get; set; } = 2;
+    public int SlotsCount { get; set; } = AppConstants.Defaults.AgentSlotsCount;
 
     /// <summary>
     ///     Agent name.

@@ -8,12 +8,12 @@ public class Connection
     /// <summary>
     ///     Connection timeout. Value in seconds.
     /// </summary>
-    public int Timeout { get; set; } = 30;
+    public int Timeout { get; set; } = AppConstants.Defaults.ConnectionTimeout;
 
     /// <summary>
     ///     Connection retry count.
     /// </summary>
-    public int RetryCount { get; set; } = 12;
+    public int RetryCount { get; set; } = AppConstants.Defaults.ConnectionRetryCount;
 
     /// <summary>
     ///     Server timeout.

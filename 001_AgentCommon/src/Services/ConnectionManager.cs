@@ -85,7 +85,7 @@ public class ConnectionManager
 
         Settings = settings.Value;
 
-        var url = new Uri(new Uri(settings.Value.BaseUri), "api/pl/hubs/scheduler")
+        var url = new Uri(new Uri(settings.Value.BaseUri), AppConstants.Scheduler.HubRoute)
             .ToString();
 
         Connection = new HubConnectionBuilder()
@@ -171,7 +171,7 @@ public class ConnectionManager
                     "Connection failed. Reason: {Message}",
                     ex.Message);
 
-                Environment.Exit(1);
+                Environment.Exit(AppConstants.ExitCodes.GENERAL_ERROR);
             }
             catch (Exception ex)
             {
@@ -204,7 +204,7 @@ public class ConnectionManager
     /// <returns>Задача, представляющая асинхронную операцию.</returns>
     public virtual Task SendLogs(IEnumerable<AgentTaskExecutionLog> taskLogs)
     {
-        return Connection.SendAsync("ReceiveLogs", taskLogs);
+        return Connection.SendAsync(AppConstants.Scheduler.ReceiveLogs, taskLogs);
     }
 
     /// <summary>
@@ -220,7 +220,7 @@ public class ConnectionManager
             return;
         }
 
-        var stream = Connection.StreamAsync<byte[]>("LoadPlugin", pluginCommand, null, cancellationToken);
+        var stream = Connection.StreamAsync<byte[]>(AppConstants.Scheduler.LoadPlugin, pluginCommand, null, cancellationToken);
         var directory = string.Empty;
         var zipPath = Path.Combine(Settings.Plugins.CSharpPath, $"{pluginCommand}.zip");
 
@@ -278,7 +278,7 @@ public class ConnectionManager
 
                 var agentInfo = GetAgentInfo();
                 var registrationResult = await Connection.InvokeAsync<AgentRegistrationResult>(
-                    "Register",
+                    AppConstants.Scheduler.Register,
                     agentInfo,
                     connectionToken);
 

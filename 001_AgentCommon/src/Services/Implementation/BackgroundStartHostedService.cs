@@ -3,6 +3,7 @@ namespace Agent.Common.Services.Implementation;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
+using Agent.Common.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 
@@ -44,7 +45,7 @@ public class BackgroundStartHostedService : BackgroundService
         catch (Exception ex)
         {
             _logger.LogCritical("Agent setting error. Details: {Details}", ex.Message);
-            Environment.Exit(1);
+            Environment.Exit(AppConstants.ExitCodes.GENERAL_ERROR);
         }
     }
 }

@@ -114,7 +114,7 @@ namespace Agent.Common.Services.Implementation
                 // is what routes the task's log lines into the log buffer.
                 using var loggerScope = _logger.BeginScope(new Dictionary<string, object>()
                 {
-                    { "TaskEventId", taskEvent.Id } 
+                    { AppConstants.Logging.TaskEventId, taskEvent.Id }
                 });
 
                 using var formatLoggerScope = _logger.BeginScope(taskEvent.Id);

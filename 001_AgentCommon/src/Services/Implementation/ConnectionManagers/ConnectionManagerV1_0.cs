@@ -59,8 +59,8 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
 
             // Hub handlers are registered once, in the constructor, so they survive reconnects on
             // the same Connection.
-            Connection.On<AgentTaskEvent>("DoTask", DoTask);
-            Connection.On<CancelTaskEvent>("CancelTask", CancelTask);
+            Connection.On<AgentTaskEvent>(AppConstants.Scheduler.DoTask, DoTask);
+            Connection.On<CancelTaskEvent>(AppConstants.Scheduler.CancelTask, CancelTask);
         }
 
         /// <inheritdoc />
@@ -90,7 +90,7 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
                     _logger.LogCritical(cfe, "Connection failed. Reason: {Message}", cfe.Message);
                     // Running out of retries ends the whole process with exit code 1. Any other
                     // error is logged, and the loop tries again after _cycleDuration.
-                    Environment.Exit(1);
+                    Environment.Exit(AppConstants.ExitCodes.GENERAL_ERROR);
                 }
                 catch (Exception e)
                 {
@@ -129,7 +129,7 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
                     var info = GetAgentInfo();
 
                     var result = await Connection.InvokeAsync<AgentRegistrationResult>(
-                        "Register", info, connectionToken);
+                        AppConstants.Scheduler.Register, info, connectionToken);
 
                     if (result.Result == AgentRegistrationResultTypes.Failure)
                     {
@@ -215,7 +215,7 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
 
                 try
                 {
-                    await Connection.SendAsync("HandleTaskResult", result);
+                    await Connection.SendAsync(AppConstants.Scheduler.HandleTaskResult, result);
                 }
                 catch (Exception e)
                 {

@@ -36,8 +36,8 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
 
             // Handlers are bound by hub method name, so "DoTask" and "CancelTask" must match the
             // names the scheduler invokes.
-            Connection.On<AgentTaskEvent>("DoTask", DoTask);
-            Connection.On<CancelTaskEvent>("CancelTask", CancelTask);
+            Connection.On<AgentTaskEvent>(AppConstants.Scheduler.DoTask, DoTask);
+            Connection.On<CancelTaskEvent>(AppConstants.Scheduler.CancelTask, CancelTask);
         }
 
         private Task DoTask(AgentTaskEvent taskEvent)
@@ -64,7 +64,7 @@ namespace Agent.Common.Services.Implementation.ConnectionManagers
 
                 try
                 {
-                    await Connection.SendAsync("HandleTaskResult", result);
+                    await Connection.SendAsync(AppConstants.Scheduler.HandleTaskResult, result);
                 }
                 catch (Exception e)
                 {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
+using Agent.Common.Configuration;
 using Microsoft.Extensions.Logging;
 using Ixtalor.Core.Models.Agents.Scheduler.Logs;
 namespace Agent.Common.Services.Implementation.Logger;
@@ -29,7 +30,7 @@ public class TaskLogger : ILogger
             return null;
         }
 
-        if (!keyValuePairs.TryGetValue("TaskEventId", out var tskEvntIdObj))
+        if (!keyValuePairs.TryGetValue(AppConstants.Logging.TaskEventId, out var tskEvntIdObj))
         {
             return null;
         }
