@@ -61,7 +61,6 @@ internal static class ChunkHelper
         }
 
         Buffer.BlockCopy(_endArray, 0, resultArray, index, _endArray.Length);
-        index += _startArray.Length;
     }
 
     /// <summary>

@@ -62,7 +62,7 @@ namespace Agent.Common.Runners.Yaml
         private static Dictionary<string, object> PrepareVariables(AgentTaskEvent taskEvent)
         {
             // ToDictionary throws if two task variables share a name.
-            var taskvariables = taskEvent.TaskInfo.Variables.ToDictionary(x => x.Name, x => (object)x.Value);
+            var taskvariables = taskEvent.TaskInfo.Variables.ToDictionary(x => x.Name, x => x.Value);
 
             // The parameters must render as a JSON object; a JSON null gives an empty dictionary.
             var sessionVariables = JsonConvert.DeserializeObject<Dictionary<string, object>>(taskEvent.TaskInfo.HolderInfo.Parameters.ToString()!, _jsonSerializerSettings) ?? new Dictionary<string, object>();

@@ -60,7 +60,6 @@ namespace Agent.Common.Services.Implementation
             _logBuffer = logBuffer;
             _metrics = metrics;
             _logger = logger;
-            _metrics = metrics;
             _slotsCount = settings.Value.Agent.SlotsCount;
             // Settings.Timeout is in seconds. For example, 30 gives a default timeout of 30
             // seconds, used when the task's own configuration does not supply one.
@@ -225,8 +224,6 @@ namespace Agent.Common.Services.Implementation
                 }
                 catch (OperationCanceledException oce)
                 {
-                    var result = new AgentTaskResultEvent(taskEvent, AgentTaskHelper.ErrorResult("Agent task has been cancelled."));
-
                     _logger.LogError(oce, "Agent task was cancelled. Details: {Message}", oce.Message);
 
                     throw;

@@ -304,9 +304,6 @@ public class DefaultYamlEngine : IYamlEngineContext, IYamlEngine {
                 { "env", jobEnvVars },
             });
 
-
-            IDictionary<string, object> jobOutputs = new Dictionary<string, object>();
-
             // A continuous job runs only through its init step. Its steps run inside the init
             // step's callbacks, not directly.
             await RunInitStep(job, jobShell, new YamlVariables(jobEnvVars, jobVars, vars.System), cancellationToken);
@@ -578,8 +575,7 @@ public class DefaultYamlEngine : IYamlEngineContext, IYamlEngine {
         foreach (string path in paths) {
             // Only the files directly inside each directory are taken, not those in subfolders. A
             // missing directory throws.
-            string[] List = Directory.GetFiles(path);
-            filesPath.AddRange(List);
+            filesPath.AddRange(Directory.GetFiles(path));
         }
 
         // The name is timestamped to the millisecond and ends with a unique id, so two zips created
