@@ -153,11 +153,11 @@ public class ChunkManager
         try
         {
             var memChunks = _memoryBuffer.GetChunks();
-            var bncChunks = _fileSystemBuffer.GetBacklogChunks();
+            var backlogChunks = _fileSystemBuffer.GetBacklogChunks();
 
             // Memory and backlog chunks are sent oldest first, and empty chunks are skipped.
             var chunksToFlush = memChunks
-                .Concat(bncChunks)
+                .Concat(backlogChunks)
                 .Where(x => x.Records.Count > 0)
                 .OrderBy(x => x.CreatedAt)
                 .ToList();

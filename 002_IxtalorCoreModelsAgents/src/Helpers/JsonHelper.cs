@@ -89,24 +89,24 @@ namespace Ixtalor.Core.Models.Agents.Helpers
             foreach (var property in dst.EnumerateObject())
             {
                 var propertyName = property.Name;
-                if (src.TryGetProperty(propertyName, out var csElement))
+                if (src.TryGetProperty(propertyName, out var sourceElement))
                 {
-                    var kind = csElement.ValueKind;
+                    var sourceKind = sourceElement.ValueKind;
 
-                    if (kind != JsonValueKind.Null)
+                    if (sourceKind != JsonValueKind.Null)
                     {
                         jsonWriter.WritePropertyName(propertyName);
 
-                        var rsElement = property.Value;
-                        var rsKind = rsElement.ValueKind;
+                        var destinationElement = property.Value;
+                        var destinationKind = destinationElement.ValueKind;
 
-                        if (kind == JsonValueKind.Object && rsKind == JsonValueKind.Object)
+                        if (sourceKind == JsonValueKind.Object && destinationKind == JsonValueKind.Object)
                         {
-                            MergeObjects(jsonWriter, csElement, rsElement);
+                            MergeObjects(jsonWriter, sourceElement, destinationElement);
                             continue;
                         }
 
-                        csElement.WriteTo(jsonWriter);
+                        sourceElement.WriteTo(jsonWriter);
                         continue;
                     }
                 }

@@ -30,12 +30,12 @@ public class TaskLogger : ILogger
             return null;
         }
 
-        if (!keyValuePairs.TryGetValue(AppConstants.Logging.TaskEventId, out var tskEvntIdObj))
+        if (!keyValuePairs.TryGetValue(AppConstants.Logging.TaskEventId, out var taskEventIdObject))
         {
             return null;
         }
 
-        if (!Guid.TryParse(tskEvntIdObj?.ToString(), out var guidValue))
+        if (!Guid.TryParse(taskEventIdObject?.ToString(), out var guidValue))
         {
             return null;
         }
