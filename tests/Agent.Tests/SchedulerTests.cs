@@ -32,7 +32,7 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
     private const AgentTaskExecutingStatuses Error = AgentTaskExecutingStatuses.Error;
 
     [Fact]
-    public async Task Job1_ProgramRegistersAndStartsTheReturnedWorkConfigs()
+    public async Task ProgramRegistersAndStartsTheReturnedWorkConfigs()
     {
         await using var t = await Start();
         var marker = t.WorkConfig();
@@ -60,7 +60,7 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
     }
 
     [Fact]
-    public async Task Job2_DispatchedTaskBringsBackItsResult()
+    public async Task DispatchedTaskBringsBackItsResult()
     {
         var ok = await s.Run(Script("run: echo hi ${{ vars.who }} ${{ vars.team }}",
             "        outputs:\n          said: ${{ _outputs.shell }}\n    store:\n      last: ${{ outputs.said }} ${{ storage.last }}\n" +
@@ -77,7 +77,7 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
     }
 
     [Fact]
-    public async Task Job3_CancelledTaskBringsBackItsErrorResult()
+    public async Task CancelledTaskBringsBackItsErrorResult()
     {
         var marker = Path.Combine(s.Dir, "running");
         var id = await s.Dispatcher.DoTask(Script($"run: touch '{marker}'; sleep 60"));
@@ -94,14 +94,14 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
     }
 
     [Fact]
-    public async Task Job4_TaskLogLinesArrive()
+    public async Task TaskLogLinesArrive()
     {
         var id = await s.Dispatcher.DoTask(Script("run: echo log-line-4"));
         await Until(() => s.State.Logs.Any(x => x.TaskEventId == id && x.OutputLines.Any(l => l.Value.Contains("log-line-4"))));
     }
 
     [Fact]
-    public async Task Job5_Api10RegistersStartsLocalWorkConfigsAndMapsLegacyTasks()
+    public async Task Api10RegistersStartsLocalWorkConfigsAndMapsLegacyTasks()
     {
         await using var t = await Start("1.0.0");
         var marker = t.WorkConfig();
@@ -126,7 +126,7 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
     }
 
     [Fact]
-    public async Task Job6_MissingPluginIsDownloadedLoadedAndRun()
+    public async Task MissingPluginIsDownloadedLoadedAndRun()
     {
         var result = await s.Run(Script("plugin: echo\n        with:\n          text: hi6"));
         Assert.Equal(Success, result.Status);
@@ -134,7 +134,7 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
     }
 
     [Fact]
-    public async Task Job7_StreamDataIsFlushedRefusedChunksKeptBacklogSentAfterRestart()
+    public async Task StreamDataIsFlushedRefusedChunksKeptBacklogSentAfterRestart()
     {
         var result = await s.Run(Script("plugin: echo\n        with:\n          text: rec7\n          stream-key: s7"));
         Assert.Equal(Success, result.Status);
@@ -166,7 +166,7 @@ public class SchedulerTests(ConnectedStandIn s) : IClassFixture<ConnectedStandIn
     }
 
     [Fact]
-    public async Task Job8_RefusedProgramExitsWithCode1()
+    public async Task RefusedProgramExitsWithCode1()
     {
         foreach (var (key, expected) in new[] { ("wrong", "token wrong is not found"), ("", "Authorization key is not provided.") })
         {
